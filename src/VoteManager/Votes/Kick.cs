@@ -2,9 +2,7 @@ using SharedLibraryCore;
 using SharedLibraryCore.Interfaces;
 using SharedLibraryCore.Commands;
 using SharedLibraryCore.Configuration;
-using SharedLibraryCore.Dtos;
 using SharedLibraryCore.Database.Models;
-using SharedLibraryCore.Adapters;
 using System;
 using System.Timers;
 using System.Collections.Generic;
@@ -25,6 +23,7 @@ namespace VoteManager.Votes
 
         #region CUSTOM_VARIABLES
         internal Timer timer;
+        internal Timer reminderTimer;
         EFClient target;
         EFClient origin;
         GameEvent gameEvent;
@@ -103,6 +102,12 @@ namespace VoteManager.Votes
             timer = new Timer(Config.TimeToVote * 1000);
             timer.Elapsed += Timer_Elapsed;
             timer.Start();
+            if (Config.TimeBetweenReminders > 0)
+            {
+                reminderTimer = new Timer(Config.TimeBetweenReminders * 1000);
+                reminderTimer.Elapsed += ReminderTimer_Elapsed;
+                reminderTimer.Start();
+            }
             E.Owner.Logger.WriteVerbose($"Started timer for {_Name} against {target.Name} for {E.Data}!");
 
             foreach (var client in E.Owner.GetClientsAsList().Where(x =>
@@ -112,11 +117,22 @@ namespace VoteManager.Votes
             }
             return CompletedTask;
         }
+        private void ReminderTimer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            if (!timer.Enabled)
+                return;
+            foreach (var client in gameEvent.Owner.GetClientsAsList().Where(x =>
+                x.GetAdditionalProperty<Vote>("VoteManager_Vote").Equals(Vote.None)))
+            {
+                client.Tell("Cast your vote now with ^2!y^7 or ^2!n^7 !");
+            }
+        }
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             var t = sender as Timer;
             Server S = gameEvent.Owner;
             t.Stop();
+            reminderTimer?.Dispose();
             S.Logger.WriteVerbose($"Timer over for {_Name} against {target.Name}!");
             var clients = S.Clients.Where(x => x != null);
             int yes = clients.Where(x => x.GetAdditionalProperty<Vote>("VoteManager_Vote").Equals(Vote.Yes)).Count();
@@ -158,6 +174,7 @@ namespace VoteManager.Votes
         public void Cancel(VoteCancelled reason)
         {
             timer.Stop();
+            reminderTimer?.Dispose();
             timer.Close();
             timer.Dispose();
         }

@@ -2,9 +2,7 @@ using SharedLibraryCore;
 using SharedLibraryCore.Interfaces;
 using SharedLibraryCore.Commands;
 using SharedLibraryCore.Configuration;
-using SharedLibraryCore.Dtos;
 using SharedLibraryCore.Database.Models;
-using SharedLibraryCore.Adapters;
 using System;
 using System.Timers;
 using System.Linq;
@@ -20,6 +18,7 @@ namespace VoteManager.Votes
     {
         #region VARIABLES
         internal Timer timer;
+        internal Timer reminderTimer;
         GameEvent gameEvent;
         public static String _Name = "votemap";
         public static String _Alias = "vm";
@@ -102,6 +101,12 @@ namespace VoteManager.Votes
             timer = new Timer(Config.TimeToVote * 1000);
             timer.Elapsed += Timer_Elapsed;
             timer.Start();
+            if (Config.TimeBetweenReminders > 0)
+            {
+                reminderTimer = new Timer(Config.TimeBetweenReminders * 1000);
+                reminderTimer.Elapsed += ReminderTimer_Elapsed;
+                reminderTimer.Start();
+            }
             E.Owner.Logger.WriteVerbose($"Started timer for {_Name}!");
 
             foreach (var client in E.Owner.GetClientsAsList().Where(x => !x.Equals(gameEvent.Origin)))
@@ -110,11 +115,22 @@ namespace VoteManager.Votes
             }
             return CompletedTask;
         }
+        private void ReminderTimer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            if (!timer.Enabled)
+                return;
+            foreach (var client in gameEvent.Owner.GetClientsAsList().Where(x =>
+                x.GetAdditionalProperty<Vote>("VoteManager_Vote").Equals(Vote.None)))
+            {
+                client.Tell("Cast your vote now with ^2!y^7 or ^2!n^7 !");
+            }
+        }
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             var t = sender as Timer;
             Server S = gameEvent.Owner;
             t.Stop();
+            reminderTimer?.Dispose();
             S.Logger.WriteVerbose($"Timer over for {_Name}!");
             var clients = S.Clients.Where(x => x != null);
             int yes = clients.Where(x => x.GetAdditionalProperty<Vote>("VoteManager_Vote").Equals(Vote.Yes)).Count();
@@ -141,6 +157,7 @@ namespace VoteManager.Votes
         public void Cancel(VoteCancelled reason)
         {
             timer.Stop();
+            reminderTimer?.Dispose();
             timer.Close();
             timer.Dispose();
         }

@@ -2,7 +2,6 @@ using SharedLibraryCore;
 using SharedLibraryCore.Commands;
 using SharedLibraryCore.Configuration;
 using SharedLibraryCore.Database.Models;
-using SharedLibraryCore.Dtos;
 using SharedLibraryCore.Interfaces;
 using System;
 using System.Linq;
@@ -19,6 +18,7 @@ namespace VoteManager.Votes
         public event EventHandler<VoteOverEventArgs> VoteOver;
 
         internal Timer timer;
+        internal Timer reminderTimer;
         GameEvent gameEvent;
 
         private IConfigurationHandler<skipConfiguration> _configurationHandler;
@@ -73,6 +73,12 @@ namespace VoteManager.Votes
             timer = new Timer(Config.TimeToVote * 1000);
             timer.Elapsed += Timer_Elapsed;
             timer.Start();
+            if (Config.TimeBetweenReminders > 0)
+            {
+                reminderTimer = new Timer(Config.TimeBetweenReminders * 1000);
+                reminderTimer.Elapsed += ReminderTimer_Elapsed;
+                reminderTimer.Start();
+            }
             E.Owner.Logger.WriteVerbose("Started timer for " + Skip._Name + "!");
             foreach (EFClient client in E.Owner.GetClientsAsList().Where(x => !x.Equals(gameEvent.Origin)))
             {
@@ -82,11 +88,25 @@ namespace VoteManager.Votes
             return Task.CompletedTask;
         }
 
+        private void ReminderTimer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            if (!timer.Enabled)
+            {
+                return;
+            }
+            foreach (var client in gameEvent.Owner.GetClientsAsList().Where(x =>
+                x.GetAdditionalProperty<Vote>("VoteManager_Vote").Equals(Vote.None)))
+            {
+                client.Tell("Cast your vote now with ^2!y^7 or ^2!n^7 !");
+            }
+        }
+
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             var timer = sender as Timer;
             Server server = gameEvent.Owner;
             timer.Stop();
+            reminderTimer?.Dispose();
             server.Logger.WriteVerbose("Timer over for " + Skip._Name + "!");
             var clients = server.Clients.Where(x => x != null);
             int yes = clients.Where(x => x.GetAdditionalProperty<Vote>("VoteManager_Vote").Equals(Vote.Yes)).Count();
@@ -117,6 +137,7 @@ namespace VoteManager.Votes
         public void Cancel(VoteCancelled reason)
         {
             timer.Stop();
+            reminderTimer?.Dispose();
             timer.Close();
             timer.Dispose();
         }
