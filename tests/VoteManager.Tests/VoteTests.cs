@@ -1,5 +1,4 @@
 using SharedLibraryCore;
-using SharedLibraryCore.Configuration;
 using System;
 using System.Diagnostics;
 using System.IO;
