@@ -117,13 +117,8 @@ namespace VoteManager.Votes
         }
         private void ReminderTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (!timer.Enabled)
-                return;
-            foreach (var client in gameEvent.Owner.GetClientsAsList().Where(x =>
-                x.GetAdditionalProperty<Vote>("VoteManager_Vote").Equals(Vote.None)))
-            {
-                client.Tell("Cast your vote now with ^2!y^7 or ^2!n^7 !");
-            }
+            if (timer.Enabled)
+                gameEvent.Owner.RemindToVote();
         }
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {

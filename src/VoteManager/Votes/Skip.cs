@@ -90,14 +90,9 @@ namespace VoteManager.Votes
 
         private void ReminderTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (!timer.Enabled)
+            if (timer.Enabled)
             {
-                return;
-            }
-            foreach (var client in gameEvent.Owner.GetClientsAsList().Where(x =>
-                x.GetAdditionalProperty<Vote>("VoteManager_Vote").Equals(Vote.None)))
-            {
-                client.Tell("Cast your vote now with ^2!y^7 or ^2!n^7 !");
+                gameEvent.Owner.RemindToVote();
             }
         }
 

@@ -32,5 +32,15 @@ namespace VoteManager
 
             return false;
         }
+
+        // tells every player who has not voted yet about the running vote
+        public static void RemindToVote(this Server server)
+        {
+            foreach (var client in server.GetClientsAsList().Where(x =>
+                x.GetAdditionalProperty<Vote>("VoteManager_Vote").Equals(Vote.None)))
+            {
+                client.Tell("Cast your vote now with ^2!y^7 or ^2!n^7 !");
+            }
+        }
     }
 }
