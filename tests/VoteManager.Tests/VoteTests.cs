@@ -1,4 +1,5 @@
 using SharedLibraryCore;
+using SharedLibraryCore.Database.Models;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -123,7 +124,16 @@ namespace VoteManager.Tests
             await Start();
             await Say("bob: !voteskip", "carol: !y", "dave: !yes");
 
+            // meanwhile the same command starts a vote on another server, which leaves this vote alone
+            var server = new Server(TextWriter.Null) { EndPoint = 2 };
+            server.Clients.Add(new EFClient { Name = "frank", CurrentServer = server });
+            var skip = _host.GetCommands().Cast<Command>().Single(x => x.Name == "voteskip");
+            await _host.Plugin.OnEventAsync(new GameEvent { Type = GameEvent.EventType.Command, Origin = server.Clients[0], Owner = server, Extra = skip }, server);
+
             WaitFor("[rcon] map_rotate");
+            WaitFor("Removing Vote in Progress from Example server");
+            await Say("carol: !y");
+            Assert.Contains("[tell carol] There is no vote in progress!", Output);
         }
 
         [Fact]

@@ -19,6 +19,7 @@ namespace VoteManager
 
         Task HandleCommandEvent(GameEvent E);
         void Cancel(VoteCancelled reason);
+        IVote Clone(); // the command is shared by all servers: each vote runs on a copy with its own timer and event
     }
 
     public enum VoteCancelled

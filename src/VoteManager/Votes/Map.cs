@@ -156,6 +156,7 @@ namespace VoteManager.Votes
             timer.Close();
             timer.Dispose();
         }
+        public IVote Clone() => (IVote)MemberwiseClone();
         #endregion
 
     }

@@ -136,6 +136,8 @@ namespace VoteManager.Votes
             timer.Close();
             timer.Dispose();
         }
+
+        public IVote Clone() => (IVote)MemberwiseClone();
     }
 
     class skipConfiguration : IBaseConfiguration

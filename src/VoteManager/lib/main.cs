@@ -81,7 +81,7 @@ namespace VoteManager
                         gameEvent.Origin.Tell($"{Configuration.ChatPrefix()}Sorry, you can not vote against players with higher permissions.");
                         return CompletedTask;
                     }
-                    StartVote(cmd as IVote, server, gameEvent);
+                    StartVote((cmd as IVote).Clone(), server, gameEvent);
                     server.Logger.WriteVerbose($"{Configuration.ChatPrefix()}{gameEvent.Type.ToString()} of {gameEvent.Origin.Name}");
                 }
             }
