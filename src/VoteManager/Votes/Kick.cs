@@ -149,8 +149,8 @@ namespace VoteManager.Votes
                     reason += " - " + gameEvent.Data;
                 S.Broadcast($"{Configuration.ChatPrefix()}Kicking {target.Name}^7!");
 
-                EFClient I3Mclient = Utilities.IW4MAdminClient(S);
-                I3Mclient.AdministeredPenalties = new List<EFPenalty>
+                EFClient iw4maClient = Utilities.IW4MAdminClient(S);
+                iw4maClient.AdministeredPenalties = new List<EFPenalty>
                 {
                     new EFPenalty
                     {
@@ -159,7 +159,7 @@ namespace VoteManager.Votes
                     }
                 };
 
-                target.Kick(reason, I3Mclient);
+                target.Kick(reason, iw4maClient);
                 VoteManager.voteManager?.notifyYADB("Kicked player @{target} after a successful vote started from @{origin}", "Vote kicked " + target.Name, gameEvent.Data, ":pencil:", S, origin, target);
             }
             VoteOver?.Invoke(this, new VoteOverEventArgs(S, this, result));
