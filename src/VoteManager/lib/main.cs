@@ -173,12 +173,12 @@ namespace VoteManager
                 msg = Encoding.UTF8.GetString(str.ToArray());
             }
 
-            GameEvent gW = new GameEvent {
+            GameEvent yadbEvent = new GameEvent {
                 Origin = OriginClient, Target = TargetClient, Owner = S,
                 Type = (GameEvent.EventType)305,
                 Subtype = "YADB-Embed", Extra = msg
             };
-            S.ExecuteEvent(gW);
+            S.ExecuteEvent(yadbEvent);
             return CompletedTask;
         }
     }
