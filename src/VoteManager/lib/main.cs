@@ -132,10 +132,9 @@ namespace VoteManager
             }
             Config = _configurationHandler.Configuration();
 
-            string refs = manager.Version.ToString();
             var plugin = GetType().Assembly;
             string version = $"{plugin.GetName().Version}+{plugin.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(attr => attr.Key == "GitHash")?.Value}";
-            string logText = $"Loaded {((IPlugin)this).Name} ({version}) by {((IPlugin)this).Author} in IW4MAdmin ({manager.Version})!";
+            string logText = $"Loaded {Name} ({version}) by {((IPlugin)this).Author} in IW4MAdmin ({manager.Version})!";
             manager.GetLogger(0).WriteVerbose(logText);
 
             if (Configuration.isDebug())
