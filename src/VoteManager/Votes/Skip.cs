@@ -106,7 +106,7 @@ namespace VoteManager.Votes
             var clients = server.Clients.Where(x => x != null);
             int yes = clients.Where(x => x.GetAdditionalProperty<Vote>("VoteManager_Vote").Equals(Vote.Yes)).Count();
             int no = clients.Where(x => x.GetAdditionalProperty<Vote>("VoteManager_Vote").Equals(Vote.No)).Count();
-            double percentage = (double)yes / (double)clients.Count();
+            double percentage = yes / (double)clients.Count();
             server.Logger.WriteVerbose("Vote over!");
             server.Logger.WriteVerbose($"Got a total of {clients.Count()} clients!");
             server.Logger.WriteVerbose($"{yes} voted for yes.");
